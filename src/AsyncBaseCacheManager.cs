@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CacheManager.Core.AsyncLock;
@@ -10,19 +11,21 @@ namespace CacheManager.Core
 {
     /// <summary>
     /// The cache manager: runs every operation over the configured cache handles, first layer
-    /// first, and keeps the layers consistent.
+    /// first, keeps the layers consistent, and keeps other caches consistent through the
+    /// configured backplane.
     /// </summary>
     /// <typeparam name="TCacheValue">The type of the cache value.</typeparam>
     public class AsyncBaseCacheManager<TCacheValue> : AsyncBaseCache<TCacheValue>, IAsyncCacheManager<TCacheValue>
     {
         private readonly ReentrantAsyncLock _initializeLock = new ReentrantAsyncLock();
         private readonly AsyncBaseCacheHandle<TCacheValue>[] _handles;
+        private readonly AsyncCacheBackplane _backplane;
         private readonly int _maxRetries;
         private volatile bool _initialized;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="AsyncBaseCacheManager{TCacheValue}"/> class
-        /// and creates its cache handles.
+        /// and creates its cache handles and backplane.
         /// </summary>
         /// <param name="configuration">The configuration.</param>
         /// <exception cref="InvalidOperationException">No cache handle is configured.</exception>
@@ -38,6 +41,11 @@ namespace CacheManager.Core
             _handles = configuration.CacheHandleConfigurations
                 .Select(handle => CreateHandle(configuration, handle))
                 .ToArray();
+
+            if (configuration.BackplaneType != null)
+            {
+                _backplane = (AsyncCacheBackplane)Activator.CreateInstance(configuration.BackplaneType, configuration);
+            }
         }
 
         /// <inheritdoc />
@@ -50,6 +58,12 @@ namespace CacheManager.Core
         /// The last layer decides adds and runs updates.
         /// </summary>
         private AsyncBaseCacheHandle<TCacheValue> LastHandle => _handles[_handles.Length - 1];
+
+        /// <summary>
+        /// A distributed handle is changed by the other cache itself, so only the others drop
+        /// what the backplane reports.
+        /// </summary>
+        private IEnumerable<AsyncBaseCacheHandle<TCacheValue>> LocalHandles => _handles.Where(handle => !handle.IsDistributedCache);
 
         /// <inheritdoc />
         public async Task<IAsyncCacheManager<TCacheValue>> InitializeAsync()
@@ -64,11 +78,24 @@ namespace CacheManager.Core
                         await handle.InitializeAsync().ConfigureAwait(false);
                     }
 
-                    // Subscribing only after every handle initialized keeps a failed attempt,
-                    // which the next call repeats, from subscribing twice.
+                    if (_backplane != null)
+                    {
+                        await _backplane.InitializeAsync().ConfigureAwait(false);
+                    }
+
+                    // Subscribing only after everything initialized keeps a failed attempt, which
+                    // the next call repeats, from subscribing twice.
                     foreach (var handle in _handles)
                     {
                         handle.OnCacheSpecificRemoveAsync += OnCacheSpecificRemoveAsync;
+                    }
+
+                    if (_backplane != null)
+                    {
+                        _backplane.ChangedAsync += OnBackplaneItemAsync;
+                        _backplane.RemovedAsync += OnBackplaneItemAsync;
+                        _backplane.ClearedAsync += OnBackplaneClearedAsync;
+                        _backplane.ClearedRegionAsync += OnBackplaneClearedRegionAsync;
                     }
 
                     _initialized = true;
@@ -121,6 +148,11 @@ namespace CacheManager.Core
             {
                 await handle.ClearAsync().ConfigureAwait(false);
             }
+
+            if (_backplane != null)
+            {
+                await _backplane.NotifyClearAsync().ConfigureAwait(false);
+            }
         }
 
         /// <inheritdoc />
@@ -131,6 +163,11 @@ namespace CacheManager.Core
             foreach (var handle in _handles)
             {
                 await handle.ClearRegionAsync(region).ConfigureAwait(false);
+            }
+
+            if (_backplane != null)
+            {
+                await _backplane.NotifyClearRegionAsync(region).ConfigureAwait(false);
             }
         }
 
@@ -149,6 +186,7 @@ namespace CacheManager.Core
                 await handle.PutAsync(item).ConfigureAwait(false);
             }
 
+            await NotifyChangeAsync(item.Key, item.Region, CacheItemChangedEventAction.Add).ConfigureAwait(false);
             return true;
         }
 
@@ -160,6 +198,8 @@ namespace CacheManager.Core
             {
                 await handle.PutAsync(item).ConfigureAwait(false);
             }
+
+            await NotifyChangeAsync(item.Key, item.Region, CacheItemChangedEventAction.Put).ConfigureAwait(false);
         }
 
         /// <inheritdoc />
@@ -357,14 +397,15 @@ namespace CacheManager.Core
                 handle.Dispose();
             }
 
+            _backplane?.Dispose();
             base.CleanUpManagedResources();
         }
 
         /// <inheritdoc />
         protected override ValueTask DisposeAsyncCore()
         {
-            // The base DisposeAsync skips the managed clean-up, but the handles must be disposed
-            // on this path too.
+            // The base DisposeAsync skips the managed clean-up, but the handles and the backplane
+            // must be disposed on this path too.
             if (!Disposed)
             {
                 CleanUpManagedResources();
@@ -423,6 +464,11 @@ namespace CacheManager.Core
         private static Task<bool> RemoveFromAsync(AsyncBaseCache<TCacheValue> cache, string key, string region) =>
             region == null ? cache.RemoveAsync(key) : cache.RemoveAsync(key, region);
 
+        private Task NotifyChangeAsync(string key, string region, CacheItemChangedEventAction action) =>
+            _backplane == null ? Task.CompletedTask
+            : region == null ? _backplane.NotifyChangeAsync(key, action)
+            : _backplane.NotifyChangeAsync(key, region, action);
+
         private async Task<CacheItem<TCacheValue>> GetItemAsync(string key, string region)
         {
             CheckDisposed();
@@ -456,6 +502,13 @@ namespace CacheManager.Core
                 removed |= await RemoveFromAsync(handle, key, region).ConfigureAwait(false);
             }
 
+            // The other caches are told even when this one had no copy, as theirs may be stale.
+            if (_backplane != null)
+            {
+                await (region == null ? _backplane.NotifyRemoveAsync(key) : _backplane.NotifyRemoveAsync(key, region))
+                    .ConfigureAwait(false);
+            }
+
             return removed;
         }
 
@@ -473,6 +526,8 @@ namespace CacheManager.Core
                 {
                     await RemoveFromAsync(handle, key, region).ConfigureAwait(false);
                 }
+
+                await NotifyChangeAsync(key, region, CacheItemChangedEventAction.Update).ConfigureAwait(false);
             }
 
             return result;
@@ -531,6 +586,33 @@ namespace CacheManager.Core
             foreach (var handle in _handles.Where(handle => handle != sender))
             {
                 await RemoveFromAsync(handle, e.Key, e.Region).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Another cache changed or removed the item, so the copy here is stale.
+        /// </summary>
+        private async Task OnBackplaneItemAsync(object sender, CacheItemEventArgs e)
+        {
+            foreach (var handle in LocalHandles)
+            {
+                await RemoveFromAsync(handle, e.Key, e.Region).ConfigureAwait(false);
+            }
+        }
+
+        private async Task OnBackplaneClearedAsync(object sender, EventArgs e)
+        {
+            foreach (var handle in LocalHandles)
+            {
+                await handle.ClearAsync().ConfigureAwait(false);
+            }
+        }
+
+        private async Task OnBackplaneClearedRegionAsync(object sender, RegionEventArgs e)
+        {
+            foreach (var handle in LocalHandles)
+            {
+                await handle.ClearRegionAsync(e.Region).ConfigureAwait(false);
             }
         }
     }

@@ -65,6 +65,13 @@ namespace CacheManager.Core
                 configuration.CacheHandleConfigurations.Add(handleConfiguration);
             }
 
+            var backplane = cache.GetSection("backplane");
+            if (backplane["type"] != null)
+            {
+                configuration.BackplaneType = Type.GetType(backplane["type"], true);
+                configuration.BackplaneConfigurationKey = backplane["key"];
+            }
+
             return configuration;
         }
     }

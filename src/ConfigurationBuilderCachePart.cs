@@ -44,5 +44,20 @@ namespace CacheManager.Core
             handle.ExpirationTimeout = timeout;
             return this;
         }
+
+        /// <summary>
+        /// Sets the backplane that keeps this cache consistent with others of the same key.
+        /// </summary>
+        /// <param name="backplaneType">The type of the backplane.</param>
+        /// <param name="configurationKey">The key shared by the caches kept consistent.</param>
+        /// <returns>This part.</returns>
+        public ConfigurationBuilderCachePart WithBackplane(Type backplaneType, string configurationKey)
+        {
+            Guard.NotNull(backplaneType, nameof(backplaneType));
+
+            Configuration.BackplaneType = backplaneType;
+            Configuration.BackplaneConfigurationKey = configurationKey;
+            return this;
+        }
     }
 }
