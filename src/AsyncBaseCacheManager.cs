@@ -461,8 +461,18 @@ namespace CacheManager.Core
         private static (bool, TCacheValue) ToTryResult(UpdateItemResult<TCacheValue> result) =>
             result.UpdateState == UpdateItemResultState.Success ? (true, result.Value.Value) : (false, default);
 
-        private static Task<bool> RemoveFromAsync(AsyncBaseCache<TCacheValue> cache, string key, string region) =>
-            region == null ? cache.RemoveAsync(key) : cache.RemoveAsync(key, region);
+        private static async Task<bool> RemoveFromAsync(IEnumerable<AsyncBaseCacheHandle<TCacheValue>> handles, string key, string region)
+        {
+            var removed = false;
+            foreach (var handle in handles)
+            {
+                removed |= region == null
+                    ? await handle.RemoveAsync(key).ConfigureAwait(false)
+                    : await handle.RemoveAsync(key, region).ConfigureAwait(false);
+            }
+
+            return removed;
+        }
 
         private Task NotifyChangeAsync(string key, string region, CacheItemChangedEventAction action) =>
             _backplane == null ? Task.CompletedTask
@@ -496,11 +506,7 @@ namespace CacheManager.Core
         private async Task<bool> RemoveItemAsync(string key, string region)
         {
             CheckDisposed();
-            var removed = false;
-            foreach (var handle in _handles)
-            {
-                removed |= await RemoveFromAsync(handle, key, region).ConfigureAwait(false);
-            }
+            var removed = await RemoveFromAsync(_handles, key, region).ConfigureAwait(false);
 
             // The other caches are told even when this one had no copy, as theirs may be stale.
             if (_backplane != null)
@@ -522,10 +528,7 @@ namespace CacheManager.Core
             if (result.UpdateState == UpdateItemResultState.Success)
             {
                 // The other layers hold the old value.
-                foreach (var handle in _handles.Take(_handles.Length - 1))
-                {
-                    await RemoveFromAsync(handle, key, region).ConfigureAwait(false);
-                }
+                await RemoveFromAsync(_handles.Take(_handles.Length - 1), key, region).ConfigureAwait(false);
 
                 await NotifyChangeAsync(key, region, CacheItemChangedEventAction.Update).ConfigureAwait(false);
             }
@@ -581,24 +584,14 @@ namespace CacheManager.Core
         /// <summary>
         /// A handle removed an item by itself, say on expiry: the other layers drop their copy.
         /// </summary>
-        private async Task OnCacheSpecificRemoveAsync(object sender, CacheItemRemovedEventArgs e)
-        {
-            foreach (var handle in _handles.Where(handle => handle != sender))
-            {
-                await RemoveFromAsync(handle, e.Key, e.Region).ConfigureAwait(false);
-            }
-        }
+        private Task OnCacheSpecificRemoveAsync(object sender, CacheItemRemovedEventArgs e) =>
+            RemoveFromAsync(_handles.Where(handle => handle != sender), e.Key, e.Region);
 
         /// <summary>
         /// Another cache changed or removed the item, so the copy here is stale.
         /// </summary>
-        private async Task OnBackplaneItemAsync(object sender, CacheItemEventArgs e)
-        {
-            foreach (var handle in LocalHandles)
-            {
-                await RemoveFromAsync(handle, e.Key, e.Region).ConfigureAwait(false);
-            }
-        }
+        private Task OnBackplaneItemAsync(object sender, CacheItemEventArgs e) =>
+            RemoveFromAsync(LocalHandles, e.Key, e.Region);
 
         private async Task OnBackplaneClearedAsync(object sender, EventArgs e)
         {
