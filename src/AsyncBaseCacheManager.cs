@@ -401,19 +401,6 @@ namespace CacheManager.Core
             base.CleanUpManagedResources();
         }
 
-        /// <inheritdoc />
-        protected override ValueTask DisposeAsyncCore()
-        {
-            // The base DisposeAsync skips the managed clean-up, but the handles and the backplane
-            // must be disposed on this path too.
-            if (!Disposed)
-            {
-                CleanUpManagedResources();
-            }
-
-            return base.DisposeAsyncCore();
-        }
-
         #endregion Dispose
 
         private static AsyncBaseCacheHandle<TCacheValue> CreateHandle(ICacheManagerConfiguration configuration, CacheHandleConfiguration handle)

@@ -39,7 +39,7 @@ namespace CacheManager.Core.Internal
 
         /// <summary>
         /// By default this completes synchronously with nothing to release. Async cleanup in
-        /// overrides runs before the synchronous Dispose(false) that follows.
+        /// overrides runs before the synchronous Dispose(true) that follows.
         /// </summary>
         protected virtual ValueTask DisposeAsyncCore()
         {
@@ -48,12 +48,12 @@ namespace CacheManager.Core.Internal
 
         public async ValueTask DisposeAsync()
         {
-            // This path calls Dispose(false) after the async core, so CleanUpManagedResources is
-            // not reached through DisposeAsync.
+            // This path calls Dispose(true) after the async core, so CleanUpManagedResources runs
+            // here as it does through Dispose.
             await DisposeAsyncCore().ConfigureAwait(false);
 
-            Dispose(false);
-            // Suppressing finalization stops the finalizer from calling Dispose(false) again. The
+            Dispose(true);
+            // Suppressing finalization stops the finalizer from calling Dispose(false) later. The
             // Disposed guard would turn that second call into a no-op anyway.
             GC.SuppressFinalize(this);
         }
@@ -291,7 +291,8 @@ namespace CacheManager.Core.Internal
             // Dispose, DisposeAsync and the finalizer.
             if (!Disposed)
             {
-                // Managed cleanup runs only when called from Dispose(), never from the finalizer.
+                // Managed cleanup runs only when called from Dispose() or DisposeAsync(), never from
+                // the finalizer.
                 if (disposeManaged)
                 {
                     CleanUpManagedResources();

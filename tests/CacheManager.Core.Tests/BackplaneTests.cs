@@ -62,13 +62,15 @@ namespace CacheManager.Core.Tests
             var key = Guid.NewGuid().ToString("N");
             var sender = await AsyncCacheFactory.BuildAsync<int>(WithBackplane(key));
             var receiver = await AsyncCacheFactory.BuildAsync<int>(WithBackplane(key));
+            var asyncReceiver = await AsyncCacheFactory.BuildAsync<int>(WithBackplane(key));
             var (sent, received) = (AsyncCacheBackplane.MessagesSent, AsyncCacheBackplane.MessagesReceived);
 
             await sender.SafePutAsync("k", 1);
             receiver.Dispose();
+            await asyncReceiver.DisposeAsync();
             await sender.SafePutAsync("k", 2);
 
-            Assert.Equal((sent + 2, received + 1), (AsyncCacheBackplane.MessagesSent, AsyncCacheBackplane.MessagesReceived));
+            Assert.Equal((sent + 2, received + 2), (AsyncCacheBackplane.MessagesSent, AsyncCacheBackplane.MessagesReceived));
         }
 
         [Fact]
