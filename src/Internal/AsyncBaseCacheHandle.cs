@@ -265,7 +265,7 @@ namespace CacheManager.Core.Internal
             // With no subscribers, the removal is only logged.
             if (OnCacheSpecificRemoveAsync != null)
             {
-                await OnCacheSpecificRemoveAsync(this, new CacheItemRemovedEventArgs(key, region, reason, value)).ConfigureAwait(false);
+                await OnCacheSpecificRemoveAsync.InvokeAllAsync(this, new CacheItemRemovedEventArgs(key, region, reason, value)).ConfigureAwait(false);
             }
         }
 

@@ -163,7 +163,7 @@ namespace CacheManager.Core.Internal
             // allocated when someone is listening.
             if (ChangedAsync != null)
             {
-                await ChangedAsync(this, new CacheItemChangedEventArgs(key, action)).ConfigureAwait(false);
+                await ChangedAsync.InvokeAllAsync(this, new CacheItemChangedEventArgs(key, action)).ConfigureAwait(false);
             }
         }
 
@@ -171,7 +171,7 @@ namespace CacheManager.Core.Internal
         {
             if (ChangedAsync != null)
             {
-                await ChangedAsync(this, new CacheItemChangedEventArgs(key, region, action)).ConfigureAwait(false);
+                await ChangedAsync.InvokeAllAsync(this, new CacheItemChangedEventArgs(key, region, action)).ConfigureAwait(false);
             }
         }
 
@@ -181,7 +181,7 @@ namespace CacheManager.Core.Internal
             {
                 // The cleared event carries no data, so the shared EventArgs.Empty instance is
                 // passed.
-                await ClearedAsync(this, EventArgs.Empty).ConfigureAwait(false);
+                await ClearedAsync.InvokeAllAsync(this, EventArgs.Empty).ConfigureAwait(false);
             }
         }
 
@@ -189,7 +189,7 @@ namespace CacheManager.Core.Internal
         {
             if (ClearedRegionAsync != null)
             {
-                await ClearedRegionAsync(this, new RegionEventArgs(region)).ConfigureAwait(false);
+                await ClearedRegionAsync.InvokeAllAsync(this, new RegionEventArgs(region)).ConfigureAwait(false);
             }
         }
 
@@ -197,7 +197,7 @@ namespace CacheManager.Core.Internal
         {
             if (RemovedAsync != null)
             {
-                await RemovedAsync(this, new CacheItemEventArgs(key)).ConfigureAwait(false);
+                await RemovedAsync.InvokeAllAsync(this, new CacheItemEventArgs(key)).ConfigureAwait(false);
             }
         }
 
@@ -205,7 +205,7 @@ namespace CacheManager.Core.Internal
         {
             if (RemovedAsync != null)
             {
-                await RemovedAsync(this, new CacheItemEventArgs(key, region)).ConfigureAwait(false);
+                await RemovedAsync.InvokeAllAsync(this, new CacheItemEventArgs(key, region)).ConfigureAwait(false);
             }
         }
 
